@@ -21,9 +21,9 @@
           }
       }
 
-      internal class onDownloadCompletedComeback : IDownloadCompletedCallback
+      internal class onDownloadCompleted : IDownloadCompletedCallback
       {
-          public onDownloadCompletedComeback()
+          public onDownloadCompleted()
           {
           }
 
@@ -90,7 +90,7 @@
                   Console.WriteLine("Downloading...........\n");
                   UpdateDownloader updateDownloader = session.CreateUpdateDownloader();
                   updateDownloader.Updates = result.Updates;
-                  IDownloadJob downloadJob = updateDownloader.BeginDownload(new onDownloadProgress(), new onDownloadCompletedComeback(), null);
+                  IDownloadJob downloadJob = updateDownloader.BeginDownload(new onDownloadProgress(), new onDownloadCompleted(), null);
                   
                   while (downloadJob.IsCompleted != true)
                   {
