@@ -96,7 +96,7 @@
                   {
                   }
 
-                  IDownloadResult downloadResult = updateDownloader.EndDownload(downloadJob);
+                  updateDownloader.EndDownload(downloadJob);
                   UpdateCollection collection = new UpdateCollectionClass();
                   foreach (IUpdate item in result.Updates)
                   {
@@ -115,7 +115,7 @@
                   while (!job.IsCompleted)
                   {
                   }
-                  IInstallationResult ixr = installer.EndInstall(job);
+                  installer.EndInstall(job);
                   Console.WriteLine("All Done, Please reboot your computer if required");
               }
           }
